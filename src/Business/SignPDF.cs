@@ -1,3 +1,4 @@
+using EInvoiceTools.Common;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using iTextSharp.text.pdf.security;
@@ -59,7 +60,7 @@ namespace EInvoiceTools.Business
 
                     // Width and height are truncated to whole points, so a width of 0.2 on a
                     // 595-wide page requests 119.
-                    imageUrl = "https://v2.signing-portal.example/api/v1/misc/generate-image?data=" + Uri.EscapeUriString(imageUrl) + "&width=" + Math.Abs((int)(x2 - x1)) + "&height=" + Math.Abs((int)(y1 - y2));
+                    imageUrl = AppConfig.Instance.ReportSignImageUrl + "?data=" + Uri.EscapeUriString(imageUrl) + "&width=" + Math.Abs((int)(x2 - x1)) + "&height=" + Math.Abs((int)(y1 - y2));
 
                     // Fetching the image needs network access; each signature position makes one
                     // request.
@@ -127,7 +128,7 @@ namespace EInvoiceTools.Business
             PdfSignatureAppearance signatureAppearance = pdfStamper.SignatureAppearance;
             string imageUrl = "Ký bởi: " + cert.GetNameInfo(X509NameType.DnsName, false);
             imageUrl += "\r\nNgày ký: " + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
-            imageUrl = "https://api.esign-portal.example/api/v1/misc/generate-image?data=" + Uri.EscapeUriString(imageUrl) + "&width=" + Math.Abs(140) + "&height=" + Math.Abs(90);
+            imageUrl = AppConfig.Instance.FileSignImageUrl + "?data=" + Uri.EscapeUriString(imageUrl) + "&width=" + Math.Abs(140) + "&height=" + Math.Abs(90);
 
             signatureAppearance.SignatureGraphic = iTextSharp.text.Image.GetInstance(imageUrl);
 
