@@ -443,7 +443,8 @@ namespace EInvoiceTools
                     isSuccess = false;
                 }
                 string signedBy = GetTokenPartyName(_x509.Subject);
-                await _webservices.SendSignedTicketsXml(signedTicketsData, _parameterData.InvoiceId, signedBy);
+                string taxCode = GetTokenTaxCode(_x509.Subject);
+                await _webservices.SendSignedTicketsXml(signedTicketsData, signedBy, taxCode);
                 progress.Report(100);
                 DialogResult dialog = MessageBox.Show((isSuccess ? "Xác thực vé thành công" : "Xác thực lỗi"), "Thông báo", MessageBoxButtons.OK, isSuccess ? MessageBoxIcon.Information : MessageBoxIcon.Error);
                 if (dialog == DialogResult.OK)
@@ -554,7 +555,8 @@ namespace EInvoiceTools
                     isSuccess = false;
                 }
                 string signedBy = GetTokenPartyName(_x509.Subject);
-                await _webservices.SendSignedInvoicesXml(signedInvoiceData, _parameterData.InvoiceId, signedBy);
+                string taxCode = GetTokenTaxCode(_x509.Subject);
+                await _webservices.SendSignedInvoicesXml(signedInvoiceData, signedBy, taxCode);
                 progress.Report(100);
                 DialogResult dialog = MessageBox.Show((isSuccess ? "Xác thực hóa đơn thành công" : "Xác thực lỗi"), "Thông báo", MessageBoxButtons.OK, isSuccess ? MessageBoxIcon.Information : MessageBoxIcon.Error);
                 if (dialog == DialogResult.OK)
@@ -818,8 +820,8 @@ namespace EInvoiceTools
                 {
                     IdValue = serialNumber,
                     IssuedBy = issuedBy,
-                    FromDate = fromDate.ToString("yyyy-MM-dd HH:mm:ss.sss"),
-                    ThruDate = thruDate.ToString("yyyy-MM-dd HH:mm:ss.sss"),
+                    FromDate = fromDate.ToString("yyyy-MM-dd HH:mm:ss.fff"),
+                    ThruDate = thruDate.ToString("yyyy-MM-dd HH:mm:ss.fff"),
                 };
                 progress.Report(45);
                 await _webservices.SendDigitalSignature(requestData);
@@ -1439,7 +1441,7 @@ namespace EInvoiceTools
                         RSA rsa = _x509.GetRSAPrivateKey();
                         byte[] byteInvoiceData = System.Text.Encoding.UTF8.GetBytes(xml);
                         progressBar1.Step = 0;
-                        byte[] signedXml = SignAccountingDocumentsXml.ExecSignData(byteInvoiceData, "CT" + code, "CTu /DSCKS/TCTTNhap", rsa, _x509);
+                        byte[] signedXml = SignTemplatePaperXml.ExecSignData(byteInvoiceData, "CT" + code, "CTu /DSCKS/TCTTNhap", rsa, _x509);
                         progressBar1.Step = _defaultProgressStep;
                         bool isSuccess = true;
                         if (signedXml == null)
