@@ -1,0 +1,85 @@
+using System.IO;
+using Xunit;
+
+namespace EInvoiceTools.Tests
+{
+    /// <summary>
+    /// The rules the jobs rest on: each ends in its dialog with nothing stored.
+    /// </summary>
+    [Collection("portal")]
+    public class RuleTests
+    {
+        readonly PortalFixture _portal;
+
+        public RuleTests(PortalFixture portal)
+        {
+            _portal = portal;
+        }
+
+        void AssertEndsIn(RunResult run, string message)
+        {
+            Assert.Contains(message, Assert.Single(run.Dialogs));
+            Assert.Empty(run.Uploads);
+        }
+
+        [Fact]
+        public void TaxCodeOfAnotherCertificateIsRefused()
+        {
+            var run = _portal.Run(_portal.Argument("{\"taxCode\":\"0999999999\"}", "toKhai100,100"));
+
+            AssertEndsIn(run, "Mã số thuế không trùng khớp. Mã số thuế trên chữ ký số: 0100000000, mã số thuế hợp lệ: 0999999999");
+        }
+
+        [Fact]
+        public void IdentifyNumberMayStandForTheTaxCode()
+        {
+            var run = _portal.Run(_portal.Argument("{\"taxCode\":\"0999999999\",\"identifyNumber\":\"0100000000\"}", "toKhai100,100"));
+
+            Assert.Contains("Xác thực tờ khai thành công", Assert.Single(run.Dialogs));
+        }
+
+        [Fact]
+        public void ActionWithoutItsIdIsRefused()
+        {
+            var run = _portal.Run(_portal.Argument("{\"taxCode\":\"0100000000\"}", "toKhai100"));
+
+            AssertEndsIn(run, "Thiếu tham số hệ thống. Hãy xem lại");
+        }
+
+        [Fact]
+        public void OlderSignToolIsRefused()
+        {
+            int port = PortalFixture.FreePort();
+            _portal.StartPortal(port, Path.Combine(_portal.Temp, "uploads-new-version"), "2.0.0");
+
+            var run = _portal.Run(_portal.Argument("{\"taxCode\":\"0100000000\"}", "toKhai100,100", port));
+
+            AssertEndsIn(run, "Hiện đã có phiên bản Tool ký mới nhất");
+            Assert.Empty(Directory.GetFiles(Path.Combine(_portal.Temp, "uploads-new-version")));
+        }
+
+        [Fact]
+        public void ExpiredTokenAsksToSignInAgain()
+        {
+            var run = _portal.Run(_portal.Argument("{\"taxCode\":\"0100000000\",\"exp\":1000000000}", "toKhai100,100"));
+
+            AssertEndsIn(run, "Phiên đăng nhập hết hạn. Hãy đăng nhập và thử lại sau");
+        }
+
+        [Fact]
+        public void UnknownIdShowsThePortalsError()
+        {
+            var run = _portal.Run(_portal.Argument("{\"taxCode\":\"0100000000\"}", "bangTongHop400,999"));
+
+            AssertEndsIn(run, "Lỗi: Không tìm thấy bthdlieu_999.xml - Mã lỗi: NotFound");
+        }
+
+        [Fact]
+        public void IssuedTemplatePaperIsWarnedOf()
+        {
+            var run = _portal.Run(_portal.Argument("{\"taxCode\":\"0100000000\"}", "C1,62,TemplatePaper"));
+
+            Assert.Contains("Năm 2026 đã phát hành mẫu số CT/2026/T. Vui lòng kiểm tra lại!", run.Dialogs[0]);
+        }
+    }
+}
