@@ -24,7 +24,7 @@ namespace EInvoiceTools.Tests
         RunResult Run(string action, string success)
         {
             var run = _portal.Run(_portal.Argument(Claims, action));
-            Assert.Contains(success, Assert.Single(run.Dialogs));
+            run.AssertOnlyDialog(success);
             return run;
         }
 

@@ -30,6 +30,14 @@ namespace EInvoiceTools.Tests
         public int ExitCode;
         public List<string> Uploads = new List<string>();
 
+        /// <summary>
+        /// The run showed this one dialog.
+        /// </summary>
+        public void AssertOnlyDialog(string message)
+        {
+            Assert.True(Dialogs.Count == 1 && Dialogs[0].Contains(message), "expected only \"" + message + "\"; dialogs: " + string.Join(" | ", Dialogs));
+        }
+
         public string Upload(string pathPart)
         {
             return Assert.Single(Uploads, u => Path.GetFileName(u).Contains(pathPart));
@@ -145,31 +153,40 @@ namespace EInvoiceTools.Tests
             var before = new HashSet<string>(Directory.GetFiles(Uploads));
             var result = new RunResult();
             var program = Start("mono", Quote(Path.Combine(AppFolder, "EInvoiceTools.exe")) + (argument == null ? "" : " " + Quote(argument)), workingFolder);
-            var handled = new HashSet<string>();
+            var handled = new Dictionary<string, DateTime>();
             var deadline = DateTime.Now.AddSeconds(90);
             while (!program.WaitForExit(500))
             {
                 Assert.True(DateTime.Now < deadline, "the program did not end; dialogs: " + string.Join(" | ", result.Dialogs));
-                // xdotool matches no names outside ASCII, so each new window's name is read instead.
-                foreach (string window in X("xdotool", "search --onlyvisible --name .").Split('\n').Where(w => w != "" && !handled.Contains(w)))
+                // xdotool matches no names outside ASCII, so each window's name is read instead.
+                foreach (string window in X("xdotool", "search --onlyvisible --name .").Split('\n').Where(w => w != ""))
                 {
                     string title = X("xdotool", "getwindowname " + window).Trim();
                     if (!DialogTitles.Contains(title))
                     {
                         continue;
                     }
-                    handled.Add(window);
-                    Thread.Sleep(300);
-                    X("xdotool", "windowfocus " + window);
-                    if (title == "Chọn chữ ký số")
+                    bool picker = title == "Chọn chữ ký số";
+                    string key = picker ? pickerKey : "Return";
+                    if (handled.ContainsKey(window))
                     {
-                        X("xdotool", "key " + pickerKey);
-                        break;
+                        // A key that went astray: the dialog is still open, so it is pressed again.
+                        if (DateTime.Now - handled[window] > TimeSpan.FromSeconds(3))
+                        {
+                            X("xdotool", "windowfocus " + window);
+                            X("xdotool", "key " + key);
+                            handled[window] = DateTime.Now;
+                        }
+                        continue;
                     }
-                    X("xdotool", "key ctrl+c");
+                    handled[window] = DateTime.Now;
                     Thread.Sleep(300);
-                    result.Dialogs.Add(X("timeout", "5 xclip -o -selection clipboard"));
-                    X("xdotool", "key Return");
+                    if (!picker)
+                    {
+                        result.Dialogs.Add(CopyText(window));
+                    }
+                    X("xdotool", "windowfocus " + window);
+                    X("xdotool", "key " + key);
                     break;
                 }
             }
@@ -177,6 +194,25 @@ namespace EInvoiceTools.Tests
             Thread.Sleep(300);
             result.Uploads = Directory.GetFiles(Uploads).Where(f => !before.Contains(f)).ToList();
             return result;
+        }
+
+        /// <summary>
+        /// The dialog's text, through the Ctrl+C copy that message boxes offer.
+        /// </summary>
+        string CopyText(string window)
+        {
+            string before = X("timeout", "5 xclip -o -selection clipboard");
+            string text = before;
+            for (int i = 0; i < 10 && text == before; i++)
+            {
+                // Until the dialog can be shown, it can't take the focus and keys go elsewhere.
+                X("xdotool", "windowfocus " + window);
+                X("xdotool", "key ctrl+c");
+                Thread.Sleep(300);
+
+                text = X("timeout", "5 xclip -o -selection clipboard");
+            }
+            return text;
         }
 
         string X(string tool, string arguments)

@@ -18,7 +18,7 @@ namespace EInvoiceTools.Tests
 
         void AssertEndsIn(RunResult run, string message)
         {
-            Assert.Contains(message, Assert.Single(run.Dialogs));
+            run.AssertOnlyDialog(message);
             Assert.Empty(run.Uploads);
         }
 
@@ -35,7 +35,7 @@ namespace EInvoiceTools.Tests
         {
             var run = _portal.Run(_portal.Argument("{\"taxCode\":\"0999999999\",\"identifyNumber\":\"0100000000\"}", "toKhai100,100"));
 
-            Assert.Contains("Xác thực tờ khai thành công", Assert.Single(run.Dialogs));
+            run.AssertOnlyDialog("Xác thực tờ khai thành công");
         }
 
         [Fact]
