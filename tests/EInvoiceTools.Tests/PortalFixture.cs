@@ -170,8 +170,9 @@ namespace EInvoiceTools.Tests
                     string key = picker ? pickerKey : "Return";
                     if (handled.ContainsKey(window))
                     {
-                        // A key that went astray: the dialog is still open, so it is pressed again.
-                        if (DateTime.Now - handled[window] > TimeSpan.FromSeconds(3))
+                        // A key that went astray: the message box is still open, so it is pressed
+                        // again. The picker's window may stay mapped after it closes.
+                        if (!picker && DateTime.Now - handled[window] > TimeSpan.FromSeconds(3))
                         {
                             X("xdotool", "windowfocus " + window);
                             X("xdotool", "key " + key);
