@@ -64,7 +64,7 @@ namespace iTextSharp.text.pdf.security
         /// </summary>
         public static void SignDetached(PdfSignatureAppearance sap, IExternalSignature externalSignature, ICollection<BcCertificate> chain, object crlList, object ocspClient, object tsaClient, int estimatedSize, CryptoStandard sigtype)
         {
-            var document = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(sap.Reader.Bytes), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
+            var document = sap.Reader.Document;
             var options = new DigitalSignatureOptions
             {
                 PageIndex = sap.Page - 1,

@@ -12,15 +12,16 @@ namespace iTextSharp.text.pdf
 {
     public class PdfReader
     {
-        internal byte[] Bytes { get; }
-        private readonly PdfSharp.Pdf.PdfDocument _document;
+        /// <summary>
+        /// Opened once for changes: the stamper signs this document.
+        /// </summary>
+        internal PdfSharp.Pdf.PdfDocument Document { get; }
 
         public PdfReader(byte[] pdfIn)
         {
-            Bytes = pdfIn;
             try
             {
-                _document = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(pdfIn), PdfDocumentOpenMode.Import);
+                Document = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(pdfIn), PdfDocumentOpenMode.Modify);
             }
             catch (Exception ex)
             {
@@ -32,11 +33,11 @@ namespace iTextSharp.text.pdf
         {
         }
 
-        public int NumberOfPages => _document.PageCount;
+        public int NumberOfPages => Document.PageCount;
 
         public Rectangle GetPageSize(int index)
         {
-            var page = _document.Pages[index - 1];
+            var page = Document.Pages[index - 1];
             return new Rectangle(0, 0, (float)page.Width.Point, (float)page.Height.Point);
         }
     }
