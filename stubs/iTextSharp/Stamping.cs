@@ -1,31 +1,27 @@
 // Stand-in for iTextSharp 5's PDF signing, which NuGet does not serve: only the members that
-// SignPDF calls. PDFsharp opens the PDF and writes it signed, with a visible signature field whose
-// appearance is the given image; the CMS container is built in MakeSignature.
-// PDFsharp saves whole files, not incremental updates: signing an already signed file again
-// rewrites it, and the earlier signatures no longer verify over their byte ranges.
+// SignPDF calls, each handed on to iTextSharp.LGPLv2.Core (a port of iTextSharp 4.1.6), which
+// signs in append mode, so that every signature before keeps verifying.
+extern alias lgpl;
 using iTextSharp.text.exceptions;
-using PdfSharp.Pdf.IO;
 using System;
 using System.IO;
+using Lgpl = lgpl::iTextSharp.text.pdf;
 
 namespace iTextSharp.text.pdf
 {
     public class PdfReader
     {
-        /// <summary>
-        /// Opened once for changes: the stamper signs this document.
-        /// </summary>
-        internal PdfSharp.Pdf.PdfDocument Document { get; }
+        internal Lgpl.PdfReader Inner { get; }
 
         public PdfReader(byte[] pdfIn)
         {
             try
             {
-                Document = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(pdfIn), PdfDocumentOpenMode.Modify);
+                Inner = new Lgpl.PdfReader(pdfIn);
             }
-            catch (Exception ex)
+            catch (lgpl::iTextSharp.text.exceptions.InvalidPdfException ex)
             {
-                throw new InvalidPdfException("Not a PDF: " + ex.Message, ex);
+                throw new InvalidPdfException(ex.Message, ex);
             }
         }
 
@@ -33,12 +29,11 @@ namespace iTextSharp.text.pdf
         {
         }
 
-        public int NumberOfPages => Document.PageCount;
+        public int NumberOfPages => Inner.NumberOfPages;
 
         public Rectangle GetPageSize(int index)
         {
-            var page = Document.Pages[index - 1];
-            return new Rectangle(0, 0, (float)page.Width.Point, (float)page.Height.Point);
+            return new Rectangle(Inner.GetPageSize(index));
         }
     }
 
@@ -48,7 +43,8 @@ namespace iTextSharp.text.pdf
 
         public static PdfStamper CreateSignature(PdfReader reader, Stream os, char pdfVersion, string tempFile, bool append)
         {
-            return new PdfStamper { SignatureAppearance = new PdfSignatureAppearance(reader, os) };
+            var stamper = Lgpl.PdfStamper.CreateSignature(reader.Inner, os, pdfVersion, tempFile, append);
+            return new PdfStamper { SignatureAppearance = new PdfSignatureAppearance(stamper.SignatureAppearance) };
         }
     }
 
@@ -59,27 +55,28 @@ namespace iTextSharp.text.pdf
             GRAPHIC
         }
 
-        internal PdfSignatureAppearance(PdfReader reader, Stream output)
+        internal PdfSignatureAppearance(Lgpl.PdfSignatureAppearance inner)
         {
-            Reader = reader;
-            Output = output;
+            // As in iTextSharp 5, the field shows only its own layer, with no "Signature Not
+            // Verified" text or question mark over the graphic.
+            inner.Acro6Layers = true;
+            Inner = inner;
         }
 
-        internal PdfReader Reader { get; }
-        internal Stream Output { get; }
-        internal Rectangle Rect { get; private set; }
-        internal int Page { get; private set; }
-        internal string FieldName { get; private set; }
+        internal Lgpl.PdfSignatureAppearance Inner { get; }
 
-        public DateTime SignDate { get; set; } = DateTime.Now;
+        public DateTime SignDate
+        {
+            get => Inner.SignDate;
+            set => Inner.SignDate = value;
+        }
+
         public Image SignatureGraphic { get; set; }
         public RenderingMode SignatureRenderingMode { get; set; }
 
         public void SetVisibleSignature(Rectangle pageRect, int page, string fieldName)
         {
-            Rect = pageRect;
-            Page = page;
-            FieldName = fieldName;
+            Inner.SetVisibleSignature(pageRect.Inner, page, fieldName);
         }
     }
 }

@@ -1,41 +1,39 @@
 // Part of the stand-in for iTextSharp 5 (see Stamping.cs): the members SignPDF calls, in
 // iTextSharp's namespaces.
+extern alias lgpl;
 using System;
 using System.Net;
 
 namespace iTextSharp.text
 {
-    /// <summary>
-    /// A rectangle in PDF space; the corners may be given in any order.
-    /// </summary>
     public class Rectangle
     {
-        public Rectangle(float x1, float y1, float x2, float y2)
+        internal Rectangle(lgpl::iTextSharp.text.Rectangle inner)
         {
-            Left = Math.Min(x1, x2);
-            Bottom = Math.Min(y1, y2);
-            Width = Math.Abs(x2 - x1);
-            Height = Math.Abs(y2 - y1);
+            Inner = inner;
         }
 
-        public float Left { get; }
-        public float Bottom { get; }
-        public float Width { get; }
-        public float Height { get; }
+        public Rectangle(float x1, float y1, float x2, float y2) : this(new lgpl::iTextSharp.text.Rectangle(x1, y1, x2, y2))
+        {
+        }
+
+        internal lgpl::iTextSharp.text.Rectangle Inner { get; }
+        public float Width => Inner.Width;
+        public float Height => Inner.Height;
     }
 
     /// <summary>
-    /// An image downloaded from an address, kept as its encoded bytes.
+    /// An image downloaded from an address.
     /// </summary>
     public class Image
     {
-        internal byte[] Data { get; private set; }
+        internal lgpl::iTextSharp.text.Image Inner { get; private set; }
 
         public static Image GetInstance(string url)
         {
             using (var client = new WebClient())
             {
-                return new Image { Data = client.DownloadData(url) };
+                return new Image { Inner = lgpl::iTextSharp.text.Image.GetInstance(client.DownloadData(url)) };
             }
         }
     }

@@ -128,8 +128,9 @@ namespace EInvoiceTools.Tests
             var run = Run("signReport", "Ký biên bản thành công");
 
             var parts = Signatures.Parts(File.ReadAllBytes(run.Upload("PUT_sign-tool_complete-signing-report_")));
-            var fields = Signatures.AssertLastPdfSignature(parts["signedReport"], _portal.Certificate);
-            Assert.Equal(new[] { "59.5 168.4 238 252.6", "327.25 168.4 505.75 252.6" }, fields);
+            var fields = Signatures.AssertPdfSignatures(parts["signedReport"], _portal.Certificate);
+            // Page 2 (object 6), then page 1 (object 3), as the report's sign positions list them.
+            Assert.Equal(new[] { "6: 59.5 168.4 238 252.6", "3: 327.25 168.4 505.75 252.6" }, fields);
         }
 
         [Fact]
@@ -163,8 +164,8 @@ namespace EInvoiceTools.Tests
             var run = _portal.Run(source, folder);
 
             Assert.Empty(run.Dialogs);
-            var fields = Signatures.AssertLastPdfSignature(File.ReadAllBytes(Path.Combine(folder, "PDF-Signed.pdf")), _portal.Certificate);
-            Assert.Equal(new[] { "0 0 140 90" }, fields);
+            var fields = Signatures.AssertPdfSignatures(File.ReadAllBytes(Path.Combine(folder, "PDF-Signed.pdf")), _portal.Certificate);
+            Assert.Equal(new[] { "6: 0 0 140 90" }, fields);
         }
     }
 }

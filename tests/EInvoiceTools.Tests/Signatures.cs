@@ -51,23 +51,27 @@ namespace EInvoiceTools.Tests
         }
 
         /// <summary>
-        /// The signature fields of a PDF as their rectangles, after checking that the last
-        /// signature's CMS verifies over its byte range with the certificate.
+        /// The signature fields of a PDF as their page objects and rectangles, after checking that
+        /// every signature's CMS verifies over its own byte range with the certificate.
         /// </summary>
-        public static List<string> AssertLastPdfSignature(byte[] pdf, X509Certificate2 certificate)
+        public static List<string> AssertPdfSignatures(byte[] pdf, X509Certificate2 certificate)
         {
             string text = Encoding.GetEncoding("ISO-8859-1").GetString(pdf);
-            var signatures = Regex.Matches(text, @"/Contents\s*<([0-9A-Fa-f]+)>\s*/ByteRange\s*\[\s*(\d+) (\d+) (\d+) (\d+)");
-            Assert.NotEmpty(signatures);
-            var last = signatures[signatures.Count - 1].Groups;
-            int[] range = Enumerable.Range(2, 4).Select(i => int.Parse(last[i].Value)).ToArray();
-            byte[] content = pdf.Skip(range[0]).Take(range[1]).Concat(pdf.Skip(range[2]).Take(range[3])).ToArray();
-            string hex = last[1].Value;
-            byte[] cms = Enumerable.Range(0, hex.Length / 2).Select(i => System.Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray();
-            var signedData = new CmsSignedData(new CmsProcessableByteArray(content), cms);
-            var signer = signedData.GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
-            Assert.True(signer.Verify(new X509CertificateParser().ReadCertificate(certificate.RawData)));
-            return Regex.Matches(text, @"/FT\s*/Sig(?:(?!endobj).)*?/Rect\s*\[([^\]]*)\]", RegexOptions.Singleline).Cast<Match>().Select(m => m.Groups[1].Value).ToList();
+            var byteRanges = Regex.Matches(text, @"/ByteRange\s*\[\s*(\d+) (\d+) (\d+) (\d+)");
+            Assert.NotEmpty(byteRanges);
+            foreach (Match byteRange in byteRanges)
+            {
+                int[] range = Enumerable.Range(1, 4).Select(i => int.Parse(byteRange.Groups[i].Value)).ToArray();
+                byte[] content = pdf.Skip(range[0]).Take(range[1]).Concat(pdf.Skip(range[2]).Take(range[3])).ToArray();
+                // The signature's /Contents <hex> is the gap between the two ranges.
+                string hex = text.Substring(range[1] + 1, range[2] - range[1] - 2);
+                byte[] cms = Enumerable.Range(0, hex.Length / 2).Select(i => System.Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray();
+                var signedData = new CmsSignedData(new CmsProcessableByteArray(content), cms);
+                var signer = signedData.GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
+                Assert.True(signer.Verify(new X509CertificateParser().ReadCertificate(certificate.RawData)), "the signature over " + byteRange.Value + " does not verify");
+            }
+            return Regex.Matches(text, @"/FT\s*/Sig(?:(?!endobj).)*", RegexOptions.Singleline).Cast<Match>()
+                .Select(m => Regex.Match(m.Value, @"/P\s*(\d+) 0 R").Groups[1].Value + ": " + Regex.Match(m.Value, @"/Rect\s*\[([^\]]*)\]").Groups[1].Value).ToList();
         }
     }
 }
