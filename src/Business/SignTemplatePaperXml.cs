@@ -24,9 +24,10 @@ namespace EInvoiceTools.Business
             }
 
             XmlNamespaceManager xchm = new XmlNamespaceManager(doc.NameTable);
-            // Existing unprefixed Signature elements anywhere are removed first, so re-signing
+            xchm.AddNamespace("ds", SignedXml.XmlDsigNamespaceUrl);
+            // Existing XML-DSig Signature elements anywhere are removed first, so re-signing
             // replaces rather than adds; this must happen before SignedXml reads the document.
-            var nodePaths = doc.SelectNodes("//Signature");
+            var nodePaths = doc.SelectNodes("//ds:Signature", xchm);
             if (nodePaths != null)
             {
                 foreach (XmlNode node in nodePaths)

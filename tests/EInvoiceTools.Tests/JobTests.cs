@@ -2,6 +2,7 @@ using Newtonsoft.Json.Linq;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace EInvoiceTools.Tests
@@ -142,6 +143,16 @@ namespace EInvoiceTools.Tests
             Assert.Equal("61", (string)body["templatePaperId"]);
             Assert.False(string.IsNullOrEmpty((string)body["ip"]));
             Signatures.AssertSignedAt((string)body["xml"], "/CTu/DSCKS/TCTTNhap", _portal.Certificate);
+        }
+
+        [Fact]
+        public void TemplatePaperSignedAgainHoldsOnlyTheNewSignature()
+        {
+            var run = Run("C1,63,TemplatePaper", "Xác thực mẫu thành thành công");
+
+            string xml = (string)Json(run.Upload("POST_templatePaper_signUsb"))["xml"];
+            Assert.Single(Regex.Matches(xml, "<Signature ").Cast<Match>());
+            Signatures.AssertSignedAt(xml, "/CTu/DSCKS/TCTTNhap", _portal.Certificate);
         }
 
         [Fact]
