@@ -677,13 +677,14 @@ namespace EInvoiceTools
                 }
                 progress.Report(88);
             }
-            catch (System.Security.Cryptography.CryptographicException ex)
+            catch (Exception ex)
             {
                 DialogResult dialog = MessageBox.Show($"Xảy ra lỗi: {ex.Message} khi thực hiện ký xác thực thông điệp hóa đơn. Hãy thử lại sau", "Thông báo", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 if (dialog == DialogResult.OK)
                 {
                     Application.Exit();
                 }
+                return;
             }
 
             try
@@ -762,8 +763,15 @@ namespace EInvoiceTools
                 string signedText = System.Text.Encoding.UTF8.GetString(signedXml);
                 progress.Report(78);
             }
-            catch
+            catch (Exception ex)
             {
+                changeProgressbarValue(null, 100);
+                DialogResult dialog = MessageBox.Show($"Xảy ra lỗi: {ex.Message} khi thực hiện xác nhận chữ ký. Hãy thử lại sau", "Thông báo", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                if (dialog == DialogResult.OK)
+                {
+                    Application.Exit();
+                    return;
+                }
             }
             try
             {
@@ -900,6 +908,7 @@ namespace EInvoiceTools
                 {
                     Application.Exit();
                 }
+                return;
             }
 
             try
@@ -984,6 +993,7 @@ namespace EInvoiceTools
                 {
                     Application.Exit();
                 }
+                return;
             }
 
             try
@@ -1044,6 +1054,7 @@ namespace EInvoiceTools
                 {
                     Application.Exit();
                 }
+                return;
             }
             catch (Exception ex)
             {
@@ -1053,14 +1064,22 @@ namespace EInvoiceTools
                 {
                     Application.Exit();
                 }
+                return;
             }
             try
             {
                 signedXml = ExecuteSign(agreementData, _parameterData.AgreementId, "/TBao/DSCKS/NNT", rsa);
                 progress.Report(78);
             }
-            catch
+            catch (Exception ex)
             {
+                changeProgressbarValue(null, 100);
+                DialogResult dialog = MessageBox.Show($"Xảy ra lỗi: {ex.Message} khi thực hiện ký xác thực thông báo. Hãy thử lại sau", "Thông báo", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                if (dialog == DialogResult.OK)
+                {
+                    Application.Exit();
+                }
+                return;
             }
 
             try
@@ -1138,8 +1157,15 @@ namespace EInvoiceTools
                 signedXml = ExecuteSign(invoiceData, invoiceHeaderData["invoiceId"], "/HDon/DSCKS/NMua", rsa);
                 progress.Report(78);
             }
-            catch
+            catch (Exception ex)
             {
+                changeProgressbarValue(null, 100);
+                DialogResult dialog = MessageBox.Show($"Xảy ra lỗi: {ex.Message} khi thực hiện xác nhận chữ ký. Hãy thử lại sau", "Thông báo", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                if (dialog == DialogResult.OK)
+                {
+                    Application.Exit();
+                    return;
+                }
             }
             try
             {
@@ -1216,13 +1242,14 @@ namespace EInvoiceTools
                 signedPdf = ((MemoryStream)ExecuteSignPDF(invoiceReports, _x509)).ToArray();
                 progress.Report(88);
             }
-            catch (System.Security.Cryptography.CryptographicException ex)
+            catch (Exception ex)
             {
                 DialogResult dialog = MessageBox.Show($"Xảy ra lỗi: {ex.Message} khi thực hiện ký xác thực biên bản. Hãy thử lại sau", "Thông báo", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 if (dialog == DialogResult.OK)
                 {
                     Application.Exit();
                 }
+                return;
             }
             try
             {
@@ -1390,6 +1417,7 @@ namespace EInvoiceTools
                             {
                                 Application.Exit();
                             }
+                            return;
                         }
                         string xml = (string)data["xml"];
                         RSA rsa = _x509.GetRSAPrivateKey();

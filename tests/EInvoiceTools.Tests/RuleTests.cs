@@ -72,6 +72,27 @@ namespace EInvoiceTools.Tests
             var run = _portal.Run(_portal.Argument("{\"taxCode\":\"0100000000\"}", "bangTongHop400,999"));
 
             AssertEndsIn(run, "Lỗi: Không tìm thấy bthdlieu_999.xml - Mã lỗi: NotFound");
+
+            run = _portal.Run(_portal.Argument("{\"taxCode\":\"0100000000\"}", "message300,999"));
+
+            AssertEndsIn(run, "Lỗi: Không tìm thấy tbao_999.xml - Mã lỗi: NotFound");
+        }
+
+        [Fact]
+        public void DocumentThatCantBeSignedIsNotSent()
+        {
+            // A summary without its DLieu Id, a notice without its DSCKS and a buyer's invoice whose
+            // header has no invoiceId, each after the documents were downloaded.
+            var cases = new[]
+            {
+                new[] { "summaryInvoiceSignedBySeller,31;34", "Không thấy summaryInvoiceId trong XML khi thực hiện ký xác thực thông điệp hóa đơn" },
+                new[] { "message300,301", "khi thực hiện ký xác thực thông báo" },
+                new[] { "invoiceSignedByBuyer,REF42", "khi thực hiện xác nhận chữ ký" },
+            };
+            foreach (var c in cases)
+            {
+                AssertEndsIn(_portal.Run(_portal.Argument("{\"taxCode\":\"0100000000\"}", c[0])), c[1]);
+            }
         }
 
         [Fact]
@@ -79,7 +100,7 @@ namespace EInvoiceTools.Tests
         {
             var run = _portal.Run(_portal.Argument("{\"taxCode\":\"0100000000\"}", "C1,62,TemplatePaper"));
 
-            Assert.Contains("Năm 2026 đã phát hành mẫu số CT/2026/T. Vui lòng kiểm tra lại!", run.Dialogs[0]);
+            AssertEndsIn(run, "Năm 2026 đã phát hành mẫu số CT/2026/T. Vui lòng kiểm tra lại!");
         }
     }
 }
