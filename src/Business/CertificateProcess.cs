@@ -22,7 +22,7 @@ namespace EInvoiceTools.Business
 
             // Only certificates valid at this moment are offered; expired or not-yet-valid ones
             // never reach the picker.
-            X509Certificate2Collection find_SignFlagON_collection = (X509Certificate2Collection)(collection.Find(X509FindType.FindByTimeValid, DateTime.Now, false));
+            X509Certificate2Collection find_SignFlagON_collection = collection.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
             X509Certificate2Collection collectionChosen =
                X509Certificate2UI.SelectFromCollection(find_SignFlagON_collection, "Chọn chữ ký số", "Chọn một chứng chỉ từ danh sách sau để nhận thông tin về chứng chỉ đó", X509SelectionFlag.MultiSelection);
             Console.WriteLine("Number of certificates: {0}{1}", collectionChosen.Count, Environment.NewLine);

@@ -45,7 +45,7 @@ namespace EInvoiceTools.Business
             XmlDsigEnvelopedSignatureTransform signatureEvelopPath = new XmlDsigEnvelopedSignatureTransform();
             // The enveloped transform excludes the signature itself from the digest, since it ends
             // up inside the signed content.
-            reference1.AddTransform((Transform)signatureEvelopPath);
+            reference1.AddTransform(signatureEvelopPath);
             reference1.DigestMethod = "http://www.w3.org/2001/04/xmlenc#sha256";
             signedXml.AddReference(reference1);
 
@@ -53,7 +53,7 @@ namespace EInvoiceTools.Business
             KeyInfo keyInfo1 = new KeyInfo();
             KeyInfoX509Data keyInfoX509Data1 = new KeyInfoX509Data(MSCert);
             keyInfoX509Data1.AddSubjectName(MSCert.Subject);
-            keyInfo1.AddClause((KeyInfoClause)keyInfoX509Data1);
+            keyInfo1.AddClause(keyInfoX509Data1);
             signedXml.KeyInfo = keyInfo1;
 
             // Create signature properties

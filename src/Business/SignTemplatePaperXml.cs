@@ -51,7 +51,7 @@ namespace EInvoiceTools.Business
             reference1.Uri = "#_" + signDataId;
 
             XmlDsigEnvelopedSignatureTransform signatureEvelopPath = new XmlDsigEnvelopedSignatureTransform();
-            reference1.AddTransform((Transform)signatureEvelopPath);
+            reference1.AddTransform(signatureEvelopPath);
             reference1.DigestMethod = "http://www.w3.org/2001/04/xmlenc#sha256";
             signedXml.AddReference(reference1);
 
