@@ -33,11 +33,11 @@ namespace EInvoiceTools
         private readonly object progressValueLock = new object();
         IProgress<int> progress = null;
         private int _defaultProgressStep = 2;
-        public Form1(X509Certificate2 rsa, string[] args)
+        public Form1(X509Certificate2 x509, string[] args)
         {
             InitializeComponent();
-            GetParameter(rsa, args);
-            InitProcess(rsa);
+            GetParameter(x509, args);
+            InitProcess(x509);
         }
 
         #region function util

@@ -22,9 +22,9 @@ namespace EInvoiceTools.Business
 
             // Only certificates valid at this moment are offered; expired or not-yet-valid ones
             // never reach the picker.
-            X509Certificate2Collection find_SignFlagON_collection = collection.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
+            X509Certificate2Collection timeValidCollection = collection.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
             X509Certificate2Collection collectionChosen =
-               X509Certificate2UI.SelectFromCollection(find_SignFlagON_collection, "Chọn chữ ký số", "Chọn một chứng chỉ từ danh sách sau để nhận thông tin về chứng chỉ đó", X509SelectionFlag.MultiSelection);
+               X509Certificate2UI.SelectFromCollection(timeValidCollection, "Chọn chữ ký số", "Chọn một chứng chỉ từ danh sách sau để nhận thông tin về chứng chỉ đó", X509SelectionFlag.MultiSelection);
             Console.WriteLine("Number of certificates: {0}{1}", collectionChosen.Count, Environment.NewLine);
             // A cancelled dialog yields an empty collection, so callers must handle null.
             if (collectionChosen.Count == 0)
