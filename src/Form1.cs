@@ -279,7 +279,6 @@ namespace EInvoiceTools
                     string invoice = "<HDon><DLHDon Id='_1'><TTChung><PBan>2.0.0</PBan><THDon>Hóa đơn GTGT mẫu GT.CB.1.A4.01 GD</THDon><KHMSHDon>1</KHMSHDon><KHHDon>C24TGD</KHHDon><SHDon>00037485</SHDon><NLap>2024-03-22</NLap><DVTTe>VNĐ</DVTTe><TGia>1</TGia><HTTToan>Tiền mặt</HTTToan><MSTTCGP>0100000001</MSTTCGP><TTKhac><TTin><TTruong>Mã tra cứu</TTruong><KDLieu>string</KDLieu><DLieu>A5RN1CODWL5D</DLieu></TTin></TTKhac></TTChung><NDHDon><NBan><Ten>DOANH NGHIỆP MẪU</Ten><MST>0100000000-999</MST><DChi>Địa chỉ mẫu</DChi><SDThoai>0900000000</SDThoai><DCTDTu>seller@mail.example</DCTDTu><STKNHang>0000000000</STKNHang><TNHang>Ngân hàng mẫu</TNHang><Fax/><Website/></NBan><NMua><Ten/><MST/><DChi/><HVTNMHang>Test's</HVTNMHang><SDThoai/><STKNHang/><TNHang/><MKHang/><TTKhac/></NMua><DSHHDVu><HHDVu><TChat>1</TChat><STT>1</STT><THHDVu>Xăng RON 95-III</THHDVu><DVTinh>Lít</DVTinh><SLuong>12.74</SLuong><DGia>21400</DGia><TLCKhau>0.00</TLCKhau><STCKhau>0</STCKhau><ThTien>272727</ThTien><TSuat>10%</TSuat><TTKhac><TTin><TTruong>TThue</TTruong><KDLieu>string</KDLieu><DLieu>27273</DLieu></TTin></TTKhac></HHDVu></DSHHDVu><TToan><THTTLTSuat><LTSuat><TSuat>10%</TSuat><ThTien>272727</ThTien><TThue>27273</TThue></LTSuat></THTTLTSuat><TgTCThue>272727</TgTCThue><TTCKTMai>0</TTCKTMai><TgTThue>27273</TgTThue><TgTTTBSo>300000</TgTTTBSo><TgTTTBChu>Ba trăm nghìn đồng chẵn </TgTTTBChu><TTKhac><TTin><TTruong>TgTTTNTe</TTruong><KDLieu>string</KDLieu><DLieu>300000</DLieu></TTin></TTKhac></TToan></NDHDon></DLHDon><DSCKS><NBan></NBan></DSCKS></HDon>";
                     byte[] byteInvoiceData = System.Text.Encoding.UTF8.GetBytes(invoice);
                     byte[] signedXml = ExecuteSignNoProcess(byteInvoiceData, "1", "/HDon/DSCKS/NBan", rsa);
-                    string signedText = System.Text.Encoding.UTF8.GetString(signedXml);
                 }
                 catch (Exception ex)
                 {
@@ -349,7 +348,6 @@ namespace EInvoiceTools
                 DialogResult dialog = MessageBox.Show($"{ex.Message}", "Thông báo", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 if (dialog == DialogResult.OK)
                 {
-                    Environment.Exit(0);
                     Environment.Exit(0);
                     return;
                 }
@@ -760,7 +758,6 @@ namespace EInvoiceTools
             try
             {
                 signedXml = ExecuteSign(invoiceData, _parameterData.InvoiceId, "/HDon/DSCKS/NBan", rsa);
-                string signedText = System.Text.Encoding.UTF8.GetString(signedXml);
                 progress.Report(78);
             }
             catch (Exception ex)
@@ -783,7 +780,6 @@ namespace EInvoiceTools
                 string signedBy = GetTokenPartyName(_x509.Subject);
                 await _webservices.SendSignedInvoiceXml(signedXml, _parameterData.InvoiceId, signedBy);
                 progress.Report(100);
-                string n = System.Text.Encoding.UTF8.GetString(signedXml);
                 DialogResult dialog = MessageBox.Show((isSuccess ? "Xác thực hóa đơn thành công" : "Xác thực lỗi"), "Thông báo", MessageBoxButtons.OK, isSuccess ? MessageBoxIcon.Information : MessageBoxIcon.Error);
                 if (dialog == DialogResult.OK)
                 {
@@ -913,7 +909,6 @@ namespace EInvoiceTools
 
             try
             {
-                string s = System.Text.Encoding.UTF8.GetString(signedXml);
                 bool isSuccess = true;
                 if (signedXml == null)
                 {
@@ -998,7 +993,6 @@ namespace EInvoiceTools
 
             try
             {
-                string s = System.Text.Encoding.UTF8.GetString(signedXml);
                 bool isSuccess = true;
                 if (signedXml == null)
                 {
@@ -1334,7 +1328,7 @@ namespace EInvoiceTools
                 string strSplit = x.Trim();
                 if (strSplit.Trim().Contains(key))
                 {
-                    value = strSplit.Substring(strSplit.IndexOf(key) + 4);
+                    value = strSplit.Substring(strSplit.IndexOf(key) + key.Length);
                     break;
                 }
             }

@@ -27,7 +27,6 @@ namespace EInvoiceTools.Business
             {
                 doc.Load(ms);
             }
-            string xmlAsText = System.Text.Encoding.UTF8.GetString(data);
             XmlNamespaceManager xchm = new XmlNamespaceManager(doc.NameTable);
             SignedXml signedXml = new SignedXml(doc);
 
