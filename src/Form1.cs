@@ -687,11 +687,6 @@ namespace EInvoiceTools
 
             try
             {
-                bool isSuccess = true;
-                if (signedXmls.Count != invoiceSummaryXmls.Count)
-                {
-                    isSuccess = false;
-                }
                 string signedBy = GetTokenPartyName(_x509.Subject);
                 string taxCode = GetTokenTaxCode(_x509.Subject);
                 await _webservices.SendSignedSummaryInvoiceXml(signedXmls, signedBy, taxCode, _parameterData.SummaryInvoiceSignInvoice);
@@ -909,11 +904,6 @@ namespace EInvoiceTools
 
             try
             {
-                bool isSuccess = true;
-                if (signedXml == null)
-                {
-                    isSuccess = false;
-                }
                 string signedBy = GetTokenPartyName(_x509.Subject);
                 string taxCode = GetTokenTaxCode(_x509.Subject);
                 await _webservices.SendSignedAgreementXml(signedXml, _parameterData.AgreementId, signedBy, taxCode);
@@ -993,11 +983,6 @@ namespace EInvoiceTools
 
             try
             {
-                bool isSuccess = true;
-                if (signedXml == null)
-                {
-                    isSuccess = false;
-                }
                 string signedBy = GetTokenPartyName(_x509.Subject);
                 string taxCode = GetTokenTaxCode(_x509.Subject);
                 await _webservices.SendSignedDataSummaryTableXml(signedXml, _parameterData.DataSummaryTableId, signedBy, taxCode);
@@ -1247,11 +1232,6 @@ namespace EInvoiceTools
             }
             try
             {
-                bool isSuccess = true;
-                if (signedPdf == null)
-                {
-                    isSuccess = false;
-                }
                 await _webservices.SendSignedInvoiceReportPDF(signedPdf, _parameterData.JWTToken);
                 progress.Report(100);
                 DialogResult dialog = MessageBox.Show("Ký biên bản thành công", "Thông báo", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -1419,11 +1399,6 @@ namespace EInvoiceTools
                         progressBar1.Step = 0;
                         byte[] signedXml = SignTemplatePaperXml.ExecSignData(byteInvoiceData, _parameterData.TemplatePaperId, "CTu/DSCKS/TCTTNhap", rsa, _x509);
                         progressBar1.Step = _defaultProgressStep;
-                        bool isSuccess = true;
-                        if (signedXml == null)
-                        {
-                            isSuccess = false;
-                        }
                         string textXml = System.Text.Encoding.UTF8.GetString(signedXml);
                         JObject objectSign = await this._webservices.SignUSBServiceTemplatePaper(this._parameterData.TemplatePaperId, this._parameterData.JWTToken,GetLocalIPAddress(), textXml);
                         Console.WriteLine(objectSign);
@@ -1465,11 +1440,6 @@ namespace EInvoiceTools
                         progressBar1.Step = 0;
                         byte[] signedXml = SignTemplatePaperXml.ExecSignData(byteInvoiceData, "CT" + code, "CTu /DSCKS/TCTTNhap", rsa, _x509);
                         progressBar1.Step = _defaultProgressStep;
-                        bool isSuccess = true;
-                        if (signedXml == null)
-                        {
-                            isSuccess = false;
-                        }
                         string textXml = System.Text.Encoding.UTF8.GetString(signedXml);
                         JObject objectSign = await this._webservices.SignUSBServiceAccountingDocuments(this._parameterData.AccountingDocumentsId, this._parameterData.JWTToken, GetLocalIPAddress(), textXml);
                         Console.WriteLine(objectSign);
